@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -208,7 +209,7 @@ namespace Broadlink.WinApp.Forms
                 {
                 }
 
-                IPInfo info = IPInfo.GetMacInfo("192.168.10.1");
+                IPInfo info = IPInfo.GetMacInfo(ConfigurationManager.AppSettings["DeviceAddress"]);
                 if (info == null)
                 {
                     return "";
