@@ -1,10 +1,12 @@
 // Stand-in for the Wi-Fi adapter: the SimpleWifi package (Windows' native Wi-Fi API) is not served here
 // and runs on Windows only. The radio environment is the text file named by the environment variable
 // WIFI_ACCESS_POINTS, one access point a line as Name,SignalStrength; without it there are no access points.
+// As from the adapter, connect results and status changes arrive on a worker thread.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace SimpleWifi
 {
@@ -48,7 +50,7 @@ namespace SimpleWifi
         public void Disconnect()
         {
             if (status == WifiStatus.Connected)
-                SetStatus(WifiStatus.Disconnected);
+                Task.Run(() => SetStatus(WifiStatus.Disconnected));
         }
 
         internal void SetStatus(WifiStatus newStatus)
@@ -74,10 +76,13 @@ namespace SimpleWifi
 
         public void ConnectAsync(AuthRequest request, bool overwrite, Action<bool> onConnectComplete)
         {
-            bool found = wifi.GetAccessPoints().Any(accessPoint => accessPoint.Name == Name);
-            if (found)
-                wifi.SetStatus(WifiStatus.Connected);
-            onConnectComplete(found);
+            Task.Run(() =>
+            {
+                bool found = wifi.GetAccessPoints().Any(accessPoint => accessPoint.Name == Name);
+                if (found)
+                    wifi.SetStatus(WifiStatus.Connected);
+                onConnectComplete(found);
+            });
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Broadlink.NET;
 using Broadlink.WinApp.Forms;
@@ -29,6 +30,7 @@ namespace Broadlink.WinApp.Tests
             File.WriteAllLines(accessPointsFile, new[] { "HomeNetwork,72", "BroadlinkProv,90", "Neighbour,35" });
             Environment.SetEnvironmentVariable("WIFI_ACCESS_POINTS", accessPointsFile);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            Control.CheckForIllegalCrossThreadCalls = true;
         }
 
         public void Dispose()
@@ -47,6 +49,14 @@ namespace Broadlink.WinApp.Tests
         {
             Open();
             Click("WiFiConnect");
+            WaitFor(() => Find<ComboBox>("WifiNetworks").DataSource != null);
+        }
+
+        void WaitFor(Func<bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < 5000)
+                Application.DoEvents();
         }
 
         T Find<T>(string name) where T : Control
@@ -112,6 +122,7 @@ namespace Broadlink.WinApp.Tests
         {
             OpenConnected();
             Click("Disonnect");
+            WaitFor(() => !Enabled("paringpanel"));
 
             Assert.Equal("Disconnected", Find<Label>("NetStat").Text);
             Assert.False(Enabled("paringpanel"));
@@ -144,6 +155,8 @@ namespace Broadlink.WinApp.Tests
                 int checksum = (0xBEAF + packet.Select((b, i) => i == 0x20 || i == 0x21 ? 0 : b).Sum()) & 0xFFFF;
                 Assert.Equal(checksum, packet[0x20] | packet[0x21] << 8);
             }
+            Assert.Throws<ArgumentException>(() => Task.Run(() => BroadlinkDevice.SetupAsync(new string('n', 33), "secret42", 3)).GetAwaiter().GetResult());
+            Assert.Throws<ArgumentException>(() => Task.Run(() => BroadlinkDevice.SetupAsync("HomeNetwork", new string('p', 33), 3)).GetAwaiter().GetResult());
         }
 
         [Fact]

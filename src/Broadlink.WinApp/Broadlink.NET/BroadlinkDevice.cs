@@ -12,6 +12,8 @@ namespace Broadlink.NET
         {
             byte[] ssidBytes = Encoding.UTF8.GetBytes(ssid);
             byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
+            if (ssidBytes.Length > 32 || passwordBytes.Length > 32)
+                throw new ArgumentException("The SSID and the password must each fit in 32 bytes.");
 
             byte[] packet = new byte[0x88];
             packet[0x26] = 0x14;

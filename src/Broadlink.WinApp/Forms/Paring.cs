@@ -66,7 +66,7 @@ namespace Broadlink.WinApp.Forms
             {
                 updateText("NetStat", "Disconnected");
                 setColor("NetStat", Color.Red);
-                NetStat.Text = "Disconnected";
+                updateText("NetStat", "Disconnected");
                 setState("Disonnect", false);
                 setState("WiFiConnect", true);
                 setState("Rescan", true);
@@ -119,7 +119,7 @@ namespace Broadlink.WinApp.Forms
             if (success)
             {
                 setState("paringpanel", true);
-                WifiNetworks.DataSource = accessPoints.ToList();
+                this.Invoke(new MethodInvoker(delegate { WifiNetworks.DataSource = accessPoints.ToList(); }));
                 SetDisplayMember("Name");
                 SetValueMember("Name");
             }
